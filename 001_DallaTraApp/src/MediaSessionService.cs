@@ -24,8 +24,8 @@ public sealed class MediaSessionService : IDisposable
     {
         // A second call while recording is ignored rather than opening another device.
         if (_microphone != null) return;
-        if (WaveIn.DeviceCount == 0) throw new InvalidOperationException("Nenhum microfone foi detectado.");
-        if (_settings.MicrophoneIndex < 0 || _settings.MicrophoneIndex >= WaveIn.DeviceCount) throw new InvalidOperationException("O microfone configurado não está disponível.");
+        if (WaveInEvent.DeviceCount == 0) throw new InvalidOperationException("Nenhum microfone foi detectado.");
+        if (_settings.MicrophoneIndex < 0 || _settings.MicrophoneIndex >= WaveInEvent.DeviceCount) throw new InvalidOperationException("O microfone configurado não está disponível.");
         // 80 ms at 16 kHz, 16-bit mono gives buffers of about 2,560 bytes per DataAvailable event.
         _microphone = new WaveInEvent { DeviceNumber = _settings.MicrophoneIndex, WaveFormat = new WaveFormat(16_000, 16, 1), BufferMilliseconds = 80 };
         _microphone.DataAvailable += async (_, e) =>

@@ -130,3 +130,9 @@ public sealed class RemoteClientService
         catch { return fallback; }
     }
 }
+
+public sealed record RemoteClient(string Id, string Name, string Address);
+
+public sealed record LoginResponse(string Token, string DisplayName, int ExpiresIn);
+
+public sealed record PersistedAppLogin(string Token, string? DisplayName, DateTimeOffset ExpiresAt);
