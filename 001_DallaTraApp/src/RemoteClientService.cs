@@ -8,9 +8,10 @@ namespace DallaTra.App;
 public sealed class RemoteClientService
 {
     /// <summary>
-    /// Every request is relative to this base address and fails after 20 seconds.
+    /// Every request is relative to this base address (DALLATRA_SERVER when set) and fails after
+    /// 20 seconds.
     /// </summary>
-    private readonly HttpClient _http = new() { BaseAddress = new Uri("https://api.example"), Timeout = TimeSpan.FromSeconds(20) };
+    private readonly HttpClient _http = new() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("DALLATRA_SERVER") ?? "https://api.example"), Timeout = TimeSpan.FromSeconds(20) };
     private readonly string _sessionPath;
     public string? DisplayName { get; private set; }
     /// <summary>

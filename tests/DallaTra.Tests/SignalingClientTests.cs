@@ -1,0 +1,104 @@
+using System.Threading.Channels;
+using DallaTra.App;
+using DallaTra.Core;
+
+namespace DallaTra.Tests;
+
+[Collection("server")]
+public sealed class SignalingClientTests(ServerFixture server) : IAsyncDisposable
+{
+    private readonly List<SignalingClient> _clients = [];
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var client in _clients) await client.DisposeAsync();
+    }
+
+    /// <summary>A connected, registered client whose messages land in the returned inbox.</summary>
+    private async Task<(SignalingClient Client, DeviceIdentity Identity, Channel<SignalingMessage> Inbox)> ConnectAsync(string name)
+    {
+        var client = new SignalingClient();
+        _clients.Add(client);
+        var identity = DeviceIdentity.Create();
+        var inbox = Channel.CreateUnbounded<SignalingMessage>();
+        var connected = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.MessageReceived += message => inbox.Writer.TryWrite(message);
+        client.ConnectionChanged += (isConnected, _) => { if (isConnected) connected.TrySetResult(true); };
+        await client.ConnectAsync(server.SignalingEndpoint, identity, name, "1.0.0");
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        return (client, identity, inbox);
+    }
+
+    private static async Task<SignalingMessage> NextAsync(Channel<SignalingMessage> inbox, string type)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        while (true)
+        {
+            var message = await inbox.Reader.ReadAsync(timeout.Token);
+            if (message.Type == type) return message;
+        }
+    }
+
+    private static Task<T> NextEventAsync<T>(Action<Action<T>> subscribe)
+    {
+        var received = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscribe(value => received.TrySetResult(value));
+        return received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task UnattendedSessionCarriesMessagesAndMedia()
+    {
+        var device = await ConnectAsync("PC-RECEPCAO");
+        var technician = await ConnectAsync("PC-TECNICO");
+        await device.Client.SendAsync(new SignalingMessage { Type = "access_credentials", AccessUsername = "tecnico", AccessPassword = "acesso-123" });
+        await Task.Delay(200);
+
+        await technician.Client.SendAsync(new SignalingMessage { Type = "session_request", TargetAddress = device.Identity.Address, AccessUsername = "tecnico", AccessPassword = "acesso-123" });
+        var request = await NextAsync(device.Inbox, "session_request");
+        Assert.True(request.Unattended);
+        Assert.Equal(technician.Identity.Address, request.RequesterAddress);
+        Assert.Equal("PC-TECNICO", request.RequesterName);
+        var sessionId = Assert.IsType<string>(request.SessionId);
+        Assert.Equal(32, sessionId.Length);
+
+        await device.Client.SendAsync(new SignalingMessage { Type = "session_response", SessionId = sessionId, Enabled = true });
+        Assert.True((await NextAsync(technician.Inbox, "session_response")).Enabled);
+
+        var screen = NextEventAsync<(string, byte[])>(handler => technician.Client.FrameReceived += (id, data) => handler((id, data)));
+        var jpeg = Enumerable.Range(0, 100_000).Select(i => (byte)i).ToArray();
+        await device.Client.SendFrameAsync(sessionId, jpeg);
+        var (screenSession, screenData) = await screen;
+        Assert.Equal(sessionId, screenSession);
+        Assert.Equal(jpeg, screenData);
+
+        var camera = NextEventAsync<(string, string, byte[])>(handler => device.Client.MediaReceived += (id, kind, data) => handler((id, kind, data)));
+        await technician.Client.SendMediaAsync(sessionId, "camera", [1, 2, 3]);
+        var (cameraSession, kind, cameraData) = await camera;
+        Assert.Equal((sessionId, "camera"), (cameraSession, kind));
+        Assert.Equal([1, 2, 3], cameraData);
+    }
+
+    [Fact]
+    public async Task RequestWithAWrongPasswordIsNotUnattended()
+    {
+        var device = await ConnectAsync("PC-RECEPCAO");
+        var technician = await ConnectAsync("PC-TECNICO");
+        await device.Client.SendAsync(new SignalingMessage { Type = "access_credentials", AccessUsername = "tecnico", AccessPassword = "acesso-123" });
+        await Task.Delay(200);
+
+        await technician.Client.SendAsync(new SignalingMessage { Type = "session_request", TargetAddress = device.Identity.Address, AccessUsername = "tecnico", AccessPassword = "errada-123" });
+
+        Assert.NotEqual(true, (await NextAsync(device.Inbox, "session_request")).Unattended);
+    }
+
+    [Fact]
+    public async Task SendsAreRefusedForABadSessionIdOrBeforeConnecting()
+    {
+        var client = new SignalingClient();
+        _clients.Add(client);
+
+        await Assert.ThrowsAsync<ArgumentException>(() => client.SendFrameAsync("curta", [1]));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendAsync(new SignalingMessage { Type = "register" }));
+    }
+}
