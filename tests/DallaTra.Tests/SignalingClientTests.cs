@@ -14,8 +14,10 @@ public sealed class SignalingClientTests(ServerFixture server) : IAsyncDisposabl
         foreach (var client in _clients) await client.DisposeAsync();
     }
 
-    /// <summary>A connected, registered client whose messages land in the returned inbox.</summary>
-    private async Task<(SignalingClient Client, DeviceIdentity Identity, Channel<SignalingMessage> Inbox)> ConnectAsync(string name)
+    private sealed record Connected(SignalingClient Client, DeviceIdentity Identity, Channel<SignalingMessage> Inbox);
+
+    /// <summary>A connected, registered client whose messages land in its inbox.</summary>
+    private async Task<Connected> ConnectAsync(string name)
     {
         var client = new SignalingClient();
         _clients.Add(client);
@@ -26,7 +28,7 @@ public sealed class SignalingClientTests(ServerFixture server) : IAsyncDisposabl
         client.ConnectionChanged += (isConnected, _) => { if (isConnected) connected.TrySetResult(true); };
         await client.ConnectAsync(server.SignalingEndpoint, identity, name, "1.0.0");
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        return (client, identity, inbox);
+        return new Connected(client, identity, inbox);
     }
 
     private static async Task<SignalingMessage> NextAsync(Channel<SignalingMessage> inbox, string type)
@@ -46,16 +48,24 @@ public sealed class SignalingClientTests(ServerFixture server) : IAsyncDisposabl
         return received.Task.WaitAsync(TimeSpan.FromSeconds(5));
     }
 
-    [Fact]
-    public async Task UnattendedSessionCarriesMessagesAndMedia()
+    /// <summary>
+    /// The device saves its access credentials; the technician asks for a session with the given
+    /// password, and the request reaches the device.
+    /// </summary>
+    private async Task<(Connected Device, Connected Technician, SignalingMessage Request)> RequestSessionAsync(string password)
     {
         var device = await ConnectAsync("PC-RECEPCAO");
         var technician = await ConnectAsync("PC-TECNICO");
         await device.Client.SendAsync(new SignalingMessage { Type = "access_credentials", AccessUsername = "tecnico", AccessPassword = "acesso-123" });
         await Task.Delay(200);
+        await technician.Client.SendAsync(new SignalingMessage { Type = "session_request", TargetAddress = device.Identity.Address, AccessUsername = "tecnico", AccessPassword = password });
+        return (device, technician, await NextAsync(device.Inbox, "session_request"));
+    }
 
-        await technician.Client.SendAsync(new SignalingMessage { Type = "session_request", TargetAddress = device.Identity.Address, AccessUsername = "tecnico", AccessPassword = "acesso-123" });
-        var request = await NextAsync(device.Inbox, "session_request");
+    [Fact]
+    public async Task UnattendedSessionCarriesMessagesAndMedia()
+    {
+        var (device, technician, request) = await RequestSessionAsync("acesso-123");
         Assert.True(request.Unattended);
         Assert.Equal(technician.Identity.Address, request.RequesterAddress);
         Assert.Equal("PC-TECNICO", request.RequesterName);
@@ -82,14 +92,9 @@ public sealed class SignalingClientTests(ServerFixture server) : IAsyncDisposabl
     [Fact]
     public async Task RequestWithAWrongPasswordIsNotUnattended()
     {
-        var device = await ConnectAsync("PC-RECEPCAO");
-        var technician = await ConnectAsync("PC-TECNICO");
-        await device.Client.SendAsync(new SignalingMessage { Type = "access_credentials", AccessUsername = "tecnico", AccessPassword = "acesso-123" });
-        await Task.Delay(200);
+        var (_, _, request) = await RequestSessionAsync("errada-123");
 
-        await technician.Client.SendAsync(new SignalingMessage { Type = "session_request", TargetAddress = device.Identity.Address, AccessUsername = "tecnico", AccessPassword = "errada-123" });
-
-        Assert.NotEqual(true, (await NextAsync(device.Inbox, "session_request")).Unattended);
+        Assert.NotEqual(true, request.Unattended);
     }
 
     [Fact]
