@@ -122,11 +122,14 @@ public sealed class SignalingRelay
         lock (_lock)
         {
             if (!_sessions.TryGetValue(sessionId, out var session)) return null;
-            var other = session.Requester == peer ? session.Target : session.Target == peer ? session.Requester : null;
+            var other = Other(session, peer);
             if (other is not null && end) _sessions.Remove(sessionId);
             return other;
         }
     }
+
+    private static Peer? Other((Peer Requester, Peer Target) session, Peer peer) =>
+        session.Requester == peer ? session.Target : session.Target == peer ? session.Requester : null;
 
     /// <summary>A closed socket goes offline and ends its sessions: each other peer gets session_end.</summary>
     private async Task DisconnectAsync(Peer peer)
@@ -135,8 +138,8 @@ public sealed class SignalingRelay
         lock (_lock)
         {
             if (peer.Address is not null && _online.GetValueOrDefault(peer.Address) == peer) _online.Remove(peer.Address);
-            ended = _sessions.Where(pair => pair.Value.Requester == peer || pair.Value.Target == peer)
-                .Select(pair => (pair.Key, pair.Value.Requester == peer ? pair.Value.Target : pair.Value.Requester)).ToList();
+            ended = [.. _sessions.Select(pair => (pair.Key, Other: Other(pair.Value, peer)))
+                .Where(entry => entry.Other is not null).Select(entry => (entry.Key, entry.Other!))];
             foreach (var (id, _) in ended) _sessions.Remove(id);
         }
         foreach (var (id, other) in ended) await SendAsync(other, new SignalingMessage { Type = "session_end", SessionId = id });
