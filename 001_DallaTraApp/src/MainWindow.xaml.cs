@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         try
         {
             if (action != null) await action();
-            ClientList.ItemsSource = _remoteClients.IsLoggedIn ? await _remoteClients.ListAsync() : null;
+            if (_remoteClients.IsLoggedIn) ClientList.ItemsSource = await _remoteClients.ListAsync();
         }
         catch (Exception ex) { MessageText.Text = ex.Message; }
         var loggedIn = _remoteClients.IsLoggedIn;
