@@ -59,6 +59,8 @@ public sealed class MediaSessionService : IDisposable
     {
         if (_cameraLife != null) return;
         _cameraLife = new CancellationTokenSource();
+        // The loop keeps its own token: StopCamera nulls the field, and a restart sets a new one.
+        var token = _cameraLife.Token;
         // Continuations run asynchronously so the awaiting caller does not resume on the capture
         // loop's thread.
         var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -71,7 +73,7 @@ public sealed class MediaSessionService : IDisposable
                 camera.FrameWidth = 640; camera.FrameHeight = 360; camera.Fps = 10;
                 using var frame = new Mat();
                 var first = true;
-                while (!_cameraLife!.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {
                     if (camera.Read(frame) && !frame.Empty())
                     {
@@ -84,12 +86,12 @@ public sealed class MediaSessionService : IDisposable
                     }
                     // A cancelled token makes the delay throw OperationCanceledException, which
                     // ends the loop.
-                    await Task.Delay(100, _cameraLife.Token).ConfigureAwait(false);
+                    await Task.Delay(100, token).ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException) { ready.TrySetCanceled(); }
             catch (Exception ex) { ready.TrySetException(ex); MediaError?.Invoke("Falha na câmera: " + ex.Message); StopCamera(); }
-        }, _cameraLife.Token);
+        }, token);
         // If no frame arrives within five seconds the caller gets a cancellation, but the capture
         // loop keeps running until StopCamera.
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
