@@ -88,12 +88,14 @@ public partial class SessionControlWindow : System.Windows.Window
             _recorder ??= new VideoWriter(_recordingPath, FourCC.MJPG, 4, image.Size(), true);
             // If the file cannot be opened, recording stops on the UI thread via BeginInvoke; this
             // runs inside the lock, and a blocking Invoke could wait on a UI thread that is itself
-            // waiting for the lock in StopRecording.
+            // waiting for the lock in StopRecording. Clearing the flag here keeps later frames from
+            // retrying the writer; the technician is told recording stopped.
             if (!_recorder.IsOpened())
             {
                 _recorder.Dispose();
                 _recorder = null;
-                Dispatcher.BeginInvoke(() => StopRecording(true));
+                _recording = false;
+                Dispatcher.BeginInvoke(() => { StopRecording(true); _ = SendStatus("recording", false); });
                 return;
             }
             _recorder.Write(image);
@@ -117,12 +119,18 @@ public partial class SessionControlWindow : System.Windows.Window
     {
         // A second click while recording stops it; when a request is already pending, a second
         // click sends no duplicate request.
-        if (_recording) { StopRecording(true); await SendStatus("recording", false); return; }
+        if (_recording) { StopRecording(true); try { await SendStatus("recording", false); } catch {} return; }
         if (_recordingRequested) return;
         _recordingRequested = true;
         RecordButton.IsEnabled = false;
         RecordButton.Content = "Aguardando técnico...";
-        await _signaling.SendAsync(new SignalingMessage { Type = "recording_request", SessionId = _sessionId });
+        try { await _signaling.SendAsync(new SignalingMessage { Type = "recording_request", SessionId = _sessionId }); }
+        catch (Exception ex)
+        {
+            // An unsent request is not pending, so the user can ask again.
+            _recordingRequested = false; RecordButton.IsEnabled = true; RecordButton.Content = "Gravar tela";
+            System.Windows.MessageBox.Show("Não foi possível solicitar a gravação: " + ex.Message, "DallaTra");
+        }
     }
 
     private void StartRecording()
@@ -194,10 +202,10 @@ public partial class SessionControlWindow : System.Windows.Window
         }
         catch (Exception ex)
         {
-            // On any failure the camera is stopped and the technician is told it is off, so both
-            // sides show the camera as not shared.
+            // On any failure the camera is stopped and, if the server can still be reached, the
+            // technician is told it is off, so both sides show the camera as not shared.
             _media.StopCamera(); _camera = false; CameraButton.Content = "Compartilhar câmera";
-            await SendStatus("camera", false);
+            try { await SendStatus("camera", false); } catch {}
             System.Windows.MessageBox.Show("Não foi possível acessar a câmera: " + ex.Message + "\n\nVerifique Configurações > Áudio e vídeo.", "DallaTra");
         }
         finally { CameraButton.IsEnabled = true; }
