@@ -1,4 +1,3 @@
-using VerticalAlignment = System.Windows.VerticalAlignment;
 using MessageBox = System.Windows.MessageBox;
 using Application = System.Windows.Application;
 using System;

@@ -1,5 +1,3 @@
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using System;
 using System.Windows;
 

@@ -1,9 +1,3 @@
-using KeyEventHandler = System.Windows.Input.KeyEventHandler;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using WindowStartupLocation = System.Windows.WindowStartupLocation;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using TextWrapping = System.Windows.TextWrapping;
-using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 using MessageBox = System.Windows.MessageBox;
 using System;
 using System.Windows;
